@@ -40,7 +40,11 @@ namespace Calderix.Communication
 
         private void initDataReceivedHandle()
         {
-            dataReceivedHandle = new EventWaitHandle(false, EventResetMode.AutoReset);
+            // One handle serves every reopen, so none is left behind undisposed.
+            if (dataReceivedHandle == null)
+            {
+                dataReceivedHandle = new EventWaitHandle(false, EventResetMode.AutoReset);
+            }
             ftdi.SetEventNotification(FTDI.FT_EVENTS.FT_EVENT_RXCHAR | FTDI.FT_EVENTS.FT_EVENT_LINE_STATUS, dataReceivedHandle);
         }
 
@@ -226,7 +230,7 @@ namespace Calderix.Communication
                                 else
                                 {
                                     // A failed read closes the port. The loop keeps waiting on the
-                                    // old handle until a reopen replaces it.
+                                    // handle, which a reopen hands to the new port.
                                     Close();
                                 }
                             }

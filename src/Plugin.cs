@@ -116,6 +116,7 @@ namespace Calderix.Communication
 				{
 					newNodes.Add(new UsbComNodeInfo(form.Identifier, form.Description));
 				}
+				form.Dispose();
 			}
 
 			return newNodes;
@@ -280,7 +281,10 @@ namespace Calderix.Communication
 		public List<ComNode> GetNodes()
 		{
 			// Returns a copy, so callers can iterate it while nodes changes.
-			return new List<ComNode>(nodes);
+			lock (nodes)
+			{
+				return new List<ComNode>(nodes);
+			}
 		}
 
 		public event NodeChangedEventHandler NewNode;
@@ -314,6 +318,9 @@ namespace Calderix.Communication
 				{
 					nodes.Remove(usbNode);
 				}
+
+				((UsbComNodeInfo)usbNode.Info).StatusChanged -= new EventHandler(usbComNodeInfo_StatusChanged);
+				usbNode.End();
 			}
 		}
 

@@ -14,13 +14,16 @@ namespace Calderix.Communication
 		Fdcp fdcp = new Fdcp();
 		Timer reconnectTimer;
 		Ftdi ftdi;
+		// Lets the status handler, the reconnect timer and End decide on open or close one at a time.
+		object connectLock = new object();
+		bool ended = false;
 
 		public UsbComNode(IComProvider provider, UsbComNodeInfo info)
 			: base(provider, info)
 		{
 			this.info = info;
             this.info.Ready();
-			info.StatusChanged += (s, ev) => info_StatusChanged(s, ev);
+			info.StatusChanged += new EventHandler(info_StatusChanged);
 			ftdi = new Ftdi(info.Serial, info.Enabled);
 			ftdi.Received += new FtdiRxEventHandler(ftdi_Received);
 
@@ -58,13 +61,16 @@ namespace Calderix.Communication
 
 		void info_StatusChanged(object sender, EventArgs e)
 		{
-			if (info.Active)
+			lock (connectLock)
 			{
-				open();
-			}
-			else
-			{
-				close();
+				if (info.Active)
+				{
+					open();
+				}
+				else
+				{
+					close();
+				}
 			}
 		}
 
@@ -82,11 +88,30 @@ namespace Calderix.Communication
 
 		void reconnect(object state)
 		{
-			if (ftdi.IsOpen == false && info.Active)
+			lock (connectLock)
 			{
-				SystemLog.Instance.WriteLine(String.Format("FTDI {0} reconnect timer", info.Serial));
-				open();
+				if (ended == false && ftdi.IsOpen == false && info.Active)
+				{
+					SystemLog.Instance.WriteLine(String.Format("FTDI {0} reconnect timer", info.Serial));
+					open();
+				}
 			}
+		}
+
+		/// <summary>
+		/// Called when the node is removed: stops the reconnect timer and the receive loop, detaches
+		/// from info and closes the port.
+		/// </summary>
+		public void End()
+		{
+			lock (connectLock)
+			{
+				ended = true;
+				reconnectTimer.Dispose();
+				info.StatusChanged -= new EventHandler(info_StatusChanged);
+				close();
+			}
+			ftdi.End();
 		}
 
 		void ftdi_Received(object sender, FtdiRxEventArgs e)

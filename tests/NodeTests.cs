@@ -101,17 +101,25 @@ namespace Calderix.Communication.Tests
 		}
 
 		[Fact]
-		public void RemoveNodeRaisesClearNodeBeforeTheNodeLeaves()
+		public void RemoveNodeRaisesClearNodeBeforeTheNodeLeavesAndReleasesTheAdapter()
 		{
-			Adapters.Attach();
+			Adapters.Attach("RM1;FT232R USB UART");
 			Plugin plugin = new Plugin();
 			ComNode node = Adapters.AddNode(plugin, "RM1");
 			bool heldDuringClear = false;
 			plugin.ClearNode += new NodeChangedEventHandler((sender, e) => heldDuringClear = e.Node == node && plugin.GetNodes().Contains(node));
+			int statusChanges = 0;
+			plugin.StatusChanged += new EventHandler((sender, e) => ++statusChanges);
 
 			plugin.RemoveNode(node.Info);
 			Assert.True(heldDuringClear);
 			Assert.Empty(plugin.GetNodes());
+
+			// The removed node neither reports nor reopens its port, so a new node for the serial
+			// gets the adapter.
+			node.Info.Enabled = true;
+			Assert.Equal(0, statusChanges);
+			Assert.Single(Adapters.Send(Adapters.AddNode(plugin, "RM1"), Adapters.Package(1)));
 		}
 
 		[Fact]
