@@ -163,33 +163,32 @@ namespace Calderix.Communication
                         bytesAvailable = 0;
                         eventType = 0;
                         ftdi.GetEventType(ref eventType);
-                        // When the event type has the 4 bit set, only line status is handled and
-                        // no data is read in this pass.
-                        if ((eventType & 4) == 4)
+                        // A line status event is handled alone, and no data is read in this pass.
+                        if ((eventType & FTDI.FT_EVENTS.FT_EVENT_LINE_STATUS) == FTDI.FT_EVENTS.FT_EVENT_LINE_STATUS)
                         {
                             bool error = false;
                             FTDI.FT_STATUS ft_status = ftdi.GetLineStatus(ref errors);
                             if (ft_status == FTDI.FT_STATUS.FT_OK)
                             {
                                 // Every listed status bit discards the receive buffer, but only
-                                // 0x08 raises FrameError.
-                                if ((errors & 0x08) == 0x08)
+                                // a framing error raises FrameError.
+                                if ((errors & FTDI.FT_LINE_STATUS.FT_FE) == FTDI.FT_LINE_STATUS.FT_FE)
                                 {
                                     ftdi.Purge(FTDI.FT_PURGE.FT_PURGE_RX);
                                     error = true;
                                 }
 
-                                if ((errors & 0x04) == 0x04)
+                                if ((errors & FTDI.FT_LINE_STATUS.FT_PE) == FTDI.FT_LINE_STATUS.FT_PE)
                                 {
                                     ftdi.Purge(FTDI.FT_PURGE.FT_PURGE_RX);
                                 }
 
-                                if ((errors & 0x10) == 0x10)
+                                if ((errors & FTDI.FT_LINE_STATUS.FT_BI) == FTDI.FT_LINE_STATUS.FT_BI)
                                 {
                                     ftdi.Purge(FTDI.FT_PURGE.FT_PURGE_RX);
                                 }
 
-                                if ((errors & 0x02) == 0x02)
+                                if ((errors & FTDI.FT_LINE_STATUS.FT_OE) == FTDI.FT_LINE_STATUS.FT_OE)
                                 {
                                     ftdi.Purge(FTDI.FT_PURGE.FT_PURGE_RX);
                                 }

@@ -15,8 +15,19 @@ namespace FTD2XX_NET
 	{
 		public enum FT_STATUS { FT_OK, FT_DEVICE_NOT_FOUND, FT_DEVICE_NOT_OPENED, FT_IO_ERROR, FT_OTHER_ERROR }
 
-		[Flags]
-		public enum FT_EVENTS : uint { FT_EVENT_RXCHAR = 1, FT_EVENT_LINE_STATUS = 4 }
+		public class FT_EVENTS
+		{
+			public const uint FT_EVENT_RXCHAR = 0x01;
+			public const uint FT_EVENT_LINE_STATUS = 0x04;
+		}
+
+		public class FT_LINE_STATUS
+		{
+			public const byte FT_OE = 0x02;
+			public const byte FT_PE = 0x04;
+			public const byte FT_FE = 0x08;
+			public const byte FT_BI = 0x10;
+		}
 
 		public enum FT_PURGE { FT_PURGE_RX = 1 }
 		public enum FT_DATA_BITS { FT_DATA_BITS_8 = 8 }
@@ -36,7 +47,7 @@ namespace FTD2XX_NET
 
 		string serial;
 		List<byte> rxBuffer = new List<byte>();
-		FT_EVENTS eventMask;
+		uint eventMask;
 		uint events;
 		byte lineStatus;
 		EventWaitHandle eventHandle;
@@ -76,11 +87,11 @@ namespace FTD2XX_NET
 			return serial != null ? FT_STATUS.FT_OK : FT_STATUS.FT_DEVICE_NOT_OPENED;
 		}
 
-		private void raiseEvent(FT_EVENTS ev)
+		private void raiseEvent(uint ev)
 		{
 			if ((eventMask & ev) != 0)
 			{
-				events |= (uint)ev;
+				events |= ev;
 				eventHandle.Set();
 			}
 		}
@@ -162,7 +173,7 @@ namespace FTD2XX_NET
 			return openStatus();
 		}
 
-		public FT_STATUS SetEventNotification(FT_EVENTS eventMask, EventWaitHandle eventHandle)
+		public FT_STATUS SetEventNotification(uint eventMask, EventWaitHandle eventHandle)
 		{
 			lock (lockObject)
 			{
@@ -248,7 +259,7 @@ namespace FTD2XX_NET
 				}
 				if (device.Length > 2 && device[2] == "collision")
 				{
-					lineStatus = 0x08;
+					lineStatus = FT_LINE_STATUS.FT_FE;
 					raiseEvent(FT_EVENTS.FT_EVENT_LINE_STATUS);
 				}
 				else
