@@ -167,8 +167,8 @@ namespace Calderix.Communication
                         if ((eventType & FTDI.FT_EVENTS.FT_EVENT_LINE_STATUS) == FTDI.FT_EVENTS.FT_EVENT_LINE_STATUS)
                         {
                             bool error = false;
-                            FTDI.FT_STATUS ft_status = ftdi.GetLineStatus(ref errors);
-                            if (ft_status == FTDI.FT_STATUS.FT_OK)
+                            FTDI.FT_STATUS ftStatus = ftdi.GetLineStatus(ref errors);
+                            if (ftStatus == FTDI.FT_STATUS.FT_OK)
                             {
                                 // Every listed status bit discards the receive buffer, but only
                                 // a framing error raises FrameError.
@@ -207,14 +207,14 @@ namespace Calderix.Communication
                         }
                         else
                         {
-                            FTDI.FT_STATUS ftdi_status = ftdi.GetRxBytesAvailable(ref bytesAvailable);
-                            if (ftdi_status == FTDI.FT_STATUS.FT_OK && bytesAvailable > 0)
+                            FTDI.FT_STATUS ftStatus = ftdi.GetRxBytesAvailable(ref bytesAvailable);
+                            if (ftStatus == FTDI.FT_STATUS.FT_OK && bytesAvailable > 0)
                             {
                                 byte[] buffer = new byte[bytesAvailable];
                                 uint read = 0;
-                                ftdi_status = ftdi.Read(buffer, bytesAvailable, ref read);
+                                ftStatus = ftdi.Read(buffer, bytesAvailable, ref read);
 
-                                if (ftdi_status == FTDI.FT_STATUS.FT_OK)
+                                if (ftStatus == FTDI.FT_STATUS.FT_OK)
                                 {
                                     // A partial read drops the buffer and raises no event.
                                     if (read != bytesAvailable)

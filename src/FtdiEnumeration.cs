@@ -64,15 +64,15 @@ namespace Calderix.Communication
 					list = new List<FtdiAdapterInfo>();
 					// The array caps the list at 64 adapters. Empty slots and devices without a
 					// serial number are skipped.
-					FTDI.FT_DEVICE_INFO_NODE[] myNodeList = new FTDI.FT_DEVICE_INFO_NODE[64];
-					FTDI.FT_STATUS status = ftdi.GetDeviceList(myNodeList);
+					FTDI.FT_DEVICE_INFO_NODE[] deviceList = new FTDI.FT_DEVICE_INFO_NODE[64];
+					FTDI.FT_STATUS status = ftdi.GetDeviceList(deviceList);
 					if (status == FTDI.FT_STATUS.FT_OK)
 					{
-						for (uint i = 0; i < myNodeList.Length; ++i)
+						for (uint i = 0; i < deviceList.Length; ++i)
 						{
-							if (myNodeList[i] != null && myNodeList[i].SerialNumber != "")
+							if (deviceList[i] != null && deviceList[i].SerialNumber != "")
 							{
-								list.Add(new FtdiAdapterInfo(myNodeList[i].Description, myNodeList[i].SerialNumber));
+								list.Add(new FtdiAdapterInfo(deviceList[i].Description, deviceList[i].SerialNumber));
 							}
 						}
 					}

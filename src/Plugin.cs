@@ -108,10 +108,10 @@ namespace Calderix.Communication
 		{
 			List<ComNodeInfo> newNodes = new List<ComNodeInfo>();
 
-			List<FtdiAdapterInfo> info = enumeration.GetFtdiAdapterList();
-			if (info != null)
+			List<FtdiAdapterInfo> adapters = enumeration.GetFtdiAdapterList();
+			if (adapters != null)
 			{
-				NewUsbNodeForm form = new NewUsbNodeForm(info);
+				NewUsbNodeForm form = new NewUsbNodeForm(adapters);
 				if (form.ShowDialog() == DialogResult.OK)
 				{
 					newNodes.Add(new UsbComNodeInfo(form.Identifier, form.Description));
@@ -185,10 +185,10 @@ namespace Calderix.Communication
 
 		private void refreshFtdiList()
 		{
-			List<FtdiAdapterInfo> info = enumeration.GetFtdiAdapterList();
+			List<FtdiAdapterInfo> adapters = enumeration.GetFtdiAdapterList();
 			// A null list means enumeration failed. Availability is then left as it was instead of
 			// every node being marked unavailable.
-			if (info == null)
+			if (adapters == null)
 			{
 				return;
 			}
@@ -202,9 +202,9 @@ namespace Calderix.Communication
 					{
 						bool available = false;
 
-						foreach (FtdiAdapterInfo a in info)
+						foreach (FtdiAdapterInfo adapter in adapters)
 						{
-							if (usbComNodeInfo.Serial == a.Serial)
+							if (usbComNodeInfo.Serial == adapter.Serial)
 							{
 								available = true;
 							}
@@ -219,11 +219,11 @@ namespace Calderix.Communication
 			// already known.
 			if (discoverNodes)
 			{
-				foreach (FtdiAdapterInfo a in info)
+				foreach (FtdiAdapterInfo adapter in adapters)
 				{
-					if (a.Description.Contains("Calderix-Net"))
+					if (adapter.Description.Contains("Calderix-Net"))
 					{
-						UsbComNodeInfo comNodeInfo = new UsbComNodeInfo(a.Serial, a.Description);
+						UsbComNodeInfo comNodeInfo = new UsbComNodeInfo(adapter.Serial, adapter.Description);
 						comNodeInfo.Discovered = true;
 						comNodeInfo.Enabled = true;
 						addNode(comNodeInfo, false);
